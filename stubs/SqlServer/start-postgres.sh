@@ -2,9 +2,9 @@
 # Starts PostgreSQL for the SQL Server stand-in on 127.0.0.1:5432, unless one already answers there,
 # and creates SYS$SET_CONTEXT, which keeps each context value in the session.
 set -e
+ls /usr/lib/postgresql/*/bin/pg_ctl >/dev/null 2>&1 || { apt-get update && apt-get install -y postgresql; }
 PATH=$PATH:$(echo /usr/lib/postgresql/*/bin | tr ' ' ':')
 if ! pg_isready -q -h 127.0.0.1 -p 5432; then
-	command -v pg_ctl >/dev/null || { apt-get update && apt-get install -y postgresql; PATH=$PATH:$(echo /usr/lib/postgresql/*/bin | tr ' ' ':'); }
 	data=$(mktemp -d)
 	chown postgres "$data"
 	su postgres -c "initdb -A trust -U postgres -D $data" >/dev/null
