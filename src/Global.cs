@@ -265,9 +265,14 @@ namespace SOLVARIA
 		[return: SqlFacet(MaxSize=-1)]
 		public SqlString ExecString()
 		{
-			SqlString result = SOLVARIAManager.FindSqlProcCall(id).ExecString();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecString();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 		
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
@@ -275,72 +280,112 @@ namespace SOLVARIA
 		[return: SqlFacet(MaxSize=0x04d)]
 		public SqlString ExecExternalData()
 		{
-			SqlString result = SOLVARIAManager.FindSqlProcCall(id).ExecExternalData();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecExternalData();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
 		[HostProtection(SecurityAction.LinkDemand, ExternalThreading = true, Synchronization = true )]
 		public SqlInt32 ExecInteger()
 		{
-			SqlInt32 result = SOLVARIAManager.FindSqlProcCall(id).ExecInteger();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecInteger();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 		
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
 		[HostProtection(SecurityAction.LinkDemand, ExternalThreading = true, Synchronization = true )]
 		public SqlInt64 ExecInt64()
 		{
-			SqlInt64 result = SOLVARIAManager.FindSqlProcCall(id).ExecBigint();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecBigint();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
 		[HostProtection(SecurityAction.LinkDemand, ExternalThreading = true, Synchronization = true )]
 		public SqlInt64 ExecBigint()
 		{
-			SqlInt64 result = SOLVARIAManager.FindSqlProcCall(id).ExecBigint();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecBigint();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 		
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
 		[HostProtection(SecurityAction.LinkDemand, ExternalThreading = true, Synchronization = true )]
 		public SqlInt16 ExecTinyint()
 		{
-			SqlInt16 result = SOLVARIAManager.FindSqlProcCall(id).ExecTinyint();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecTinyint();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
 		[HostProtection(SecurityAction.LinkDemand, ExternalThreading = true, Synchronization = true )]
 		public SqlDecimal ExecDecimal()
 		{
-			SqlDecimal result = SOLVARIAManager.FindSqlProcCall(id).ExecDecimal();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecDecimal();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 		
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
 		[HostProtection(SecurityAction.LinkDemand, ExternalThreading = true, Synchronization = true )]
 		public SqlDouble ExecFloat()
 		{
-			SqlDouble result = SOLVARIAManager.FindSqlProcCall(id).ExecFloat();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecFloat();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 		
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
 		[HostProtection(SecurityAction.LinkDemand, ExternalThreading = true, Synchronization = true )]
 		public SqlDateTime ExecDateTime()
 		{
-			SqlDateTime result = SOLVARIAManager.FindSqlProcCall(id).ExecDateTime();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecDateTime();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 		
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
@@ -348,9 +393,14 @@ namespace SOLVARIA
 		[return: SqlFacet(MaxSize=-1)]
 		public SqlBytes ExecBlob()
 		{
-			SqlBytes result = SOLVARIAManager.FindSqlProcCall(id).ExecBlob();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecBlob();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 		
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
@@ -358,9 +408,14 @@ namespace SOLVARIA
 		[return: SqlFacet(MaxSize=-1)]
 		public SqlChars ExecClob()
 		{
-			SqlChars result = SOLVARIAManager.FindSqlProcCall(id).ExecClob();
-			SOLVARIAManager.ReleaseSqlProcCall(id);
-			return result;
+			try
+			{
+				return SOLVARIAManager.FindSqlProcCall(id).ExecClob();
+			}
+			finally
+			{
+				SOLVARIAManager.ReleaseSqlProcCall(id);
+			}
 		}
 		
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
@@ -421,40 +476,45 @@ namespace SOLVARIA
 				if(connection.State != System.Data.ConnectionState.Open)
 					connection.Open();
 				
-				// The context is written on the same connection just before the main procedure, so
-				// the procedure can read it within that session.
-				if(hasContext)
-					InternalSetContext(connection);
-				
-				SqlCommand command = new SqlCommand(storedProcName, connection);
-				command.CommandType = System.Data.CommandType.StoredProcedure;
-				command.Connection = connection;
-				foreach(String paramName in sqlParameters.Keys)
+				try
 				{
-					// Values are stored as SqlTypes, so AddWithValue infers the SQL type from
-					// them, and a null SqlType goes through as a database null.
-					command.Parameters.AddWithValue(paramName, sqlParameters[paramName]);
+					// The context is written on the same connection just before the main procedure, so
+					// the procedure can read it within that session.
+					if(hasContext)
+						InternalSetContext(connection);
+				
+					SqlCommand command = new SqlCommand(storedProcName, connection);
+					command.CommandType = System.Data.CommandType.StoredProcedure;
+					command.Connection = connection;
+					foreach(String paramName in sqlParameters.Keys)
+					{
+						// Values are stored as SqlTypes, so AddWithValue infers the SQL type from
+						// them, and a null SqlType goes through as a database null.
+						command.Parameters.AddWithValue(paramName, sqlParameters[paramName]);
+					}
+				
+					SqlParameter resultParam = new SqlParameter();
+					resultParam.Direction = System.Data.ParameterDirection.Output;
+					resultParam.DbType = dbType;
+					if(size != 0)
+						resultParam.Size = size;
+					// Every target procedure must declare an output parameter named @Result of a
+					// matching type; the typed Exec methods read only that value.
+					resultParam.ParameterName = "@Result";
+					command.Parameters.Add(resultParam);
+				
+					command.ExecuteNonQuery();
+					resultObj = resultParam.Value;
 				}
-				
-				SqlParameter resultParam = new SqlParameter();
-				resultParam.Direction = System.Data.ParameterDirection.Output;
-				resultParam.DbType = dbType;
-				if(size != 0)
-					resultParam.Size = size;
-				// Every target procedure must declare an output parameter named @Result of a
-				// matching type; the typed Exec methods read only that value.
-				resultParam.ParameterName = "@Result";
-				command.Parameters.Add(resultParam);
-				
-				command.ExecuteNonQuery();
-				resultObj = resultParam.Value;
-				
-				// Only the per-call context connection is closed here; the shared connection stays
-				// open for later calls.
-				if(shareConnection == 0)
+				finally
 				{
-					if(connection.State == System.Data.ConnectionState.Open)
-						connection.Close();
+					// Only the per-call context connection is closed here, also when the call fails; the
+					// shared connection stays open for later calls.
+					if(shareConnection == 0)
+					{
+						if(connection.State == System.Data.ConnectionState.Open)
+							connection.Close();
+					}
 				}
 			}
 			return resultObj;

@@ -100,6 +100,10 @@ namespace SOLVARIA.Tests
 			handle.ExecString();
 			Assert.Equal("No stored proc call found.", Assert.Throws<Exception>(() => handle.ExecString()).Message);
 			Assert.Equal("No stored proc call found.", Assert.Throws<Exception>(() => DMSQLPROC.Null.ExecInteger()).Message);
+			// A call whose procedure fails is released too.
+			handle = DMSQLPROC.New("test_missing", 0);
+			Assert.NotEqual("No stored proc call found.", Assert.ThrowsAny<Exception>(() => handle.ExecString()).Message);
+			Assert.Equal("No stored proc call found.", Assert.Throws<Exception>(() => handle.ExecString()).Message);
 			Assert.Throws<Exception>(() => DMSQLPROC.Parse("1"));
 			Assert.Throws<Exception>(() => DMSQLPROC.Null.ToString());
 		}
