@@ -277,7 +277,7 @@ namespace SOLVARIA
 		
 		[SqlMethod(DataAccess=DataAccessKind.Read,SystemDataAccess=SystemDataAccessKind.Read)]
 		[HostProtection(SecurityAction.LinkDemand, ExternalThreading = true, Synchronization = true )]
-		[return: SqlFacet(MaxSize=0x04d)]
+		[return: SqlFacet(MaxSize=SOLVARIAConstants.CExternalDataIDLength)]
 		public SqlString ExecExternalData()
 		{
 			try
@@ -649,8 +649,7 @@ namespace SOLVARIA
 		
 		public SqlString ExecExternalData()
 		{
-			// The output is sized at 77, matching SOLVARIAConstants.CExternalDataIDLength.
-			object result = InternalExecute(System.Data.DbType.String, 77);
+			object result = InternalExecute(System.Data.DbType.String, SOLVARIAConstants.CExternalDataIDLength);
 			if(result != null && result != DBNull.Value)
 				return new SqlString(Convert.ToString(result));
 			else
@@ -737,8 +736,7 @@ namespace SOLVARIA
 	public static class SOLVARIAConstants
 	{
 		/// <summary>
-		/// The length of an external data id; the same 77 appears as the result size for
-		/// ExecExternalData.
+		/// The length of an external data id, which is also the result size of ExecExternalData.
 		/// </summary>
 		public const int CExternalDataIDLength = 77;
 	}
