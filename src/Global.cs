@@ -52,13 +52,11 @@ namespace SOLVARIA
 		public static Int64 NewSqlProcCall(String StoredProcName, int ShareConnection)
 		{
 			Int64 id;
-			SqlProcCall proc;
 			
 			lock(procCalls)
 			{
 			    ids++;
-			    proc = new SqlProcCall(ids, StoredProcName, ShareConnection);
-				procCalls.Add(ids, proc);
+				procCalls.Add(ids, new SqlProcCall(ids, StoredProcName, ShareConnection));
 				id = ids;
 			}
 			
@@ -122,8 +120,7 @@ namespace SOLVARIA
 		{
 		    get
 		    {
-				DMSQLPROC h = new DMSQLPROC();
-				return h;
+				return new DMSQLPROC();
 		    }
 		}
 
